@@ -1,0 +1,26 @@
+using Microsoft.AspNetCore.Http;
+using System.Collections;
+using System.Collections.Generic;
+using RalbeTor.Extensions;
+using RalbeTor.Data;
+using RalbeTor.Data.Models;
+using RalbeTor.Data.Registrations;
+using RalbeTor.Data.Filtering.Extensions;
+
+namespace RalbeTor.DataSource
+{
+    public interface IDataSourceController
+    {
+        DataSourceParameterCollection Parameters { get; set; }
+        /// <summary>
+        /// One overload sees all items and the current page; the other sees only the parameters.
+        /// </summary>
+        object GetSummary(IEnumerable dataItems, IEnumerable pageItems);
+        object GetSummary(DataSourceParameterCollection parameters);
+        /// <summary>
+        /// Hook for a plain item list or a whole response before it is returned.
+        /// </summary>
+        void OnResponse(IEnumerable dataItems);
+        void OnResponse(DataSourceResponse response);
+    }
+}

@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Threading.Tasks;
-using RalbeTor.BaseEntities;
 
 namespace RalbeTor.DataSource
 {

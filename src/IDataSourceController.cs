@@ -1,11 +1,6 @@
 using Microsoft.AspNetCore.Http;
 using System.Collections;
 using System.Collections.Generic;
-using RalbeTor.Extensions;
-using RalbeTor.Data;
-using RalbeTor.Data.Models;
-using RalbeTor.Data.Registrations;
-using RalbeTor.Data.Filtering.Extensions;
 
 namespace RalbeTor.DataSource
 {

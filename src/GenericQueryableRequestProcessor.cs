@@ -1,0 +1,235 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Linq;
+using System.Linq.Dynamic.Core;
+using System.Reflection;
+using Newtonsoft.Json.Linq;
+
+namespace RalbeTor.DataSource
+{
+    /// <summary>
+    /// The in-memory twin of QueryRequestProcessor: the same steps as dynamic LINQ over an
+    /// IQueryable, which may be a list or an EF Core query.
+    /// </summary>
+    public class GenericQueryableRequestProcessor
+    {
+        private const BindingFlags PropertyFlags = BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase;
+        /// <summary>
+        /// Lets a text test call ToString on a field that is not a string.
+        /// </summary>
+        private static readonly ParsingConfig FilterConfig = new ParsingConfig { AllowEqualsAndToStringMethodsOnObject = true };
+
+        #region Filter
+        /// <summary>
+        /// Values go into the expression as @0, @1, ..., converted to the type of T's property.
+        /// </summary>
+        public void ProcessFilters<T>(DataFilter filter, ref IQueryable list)
+        {
+            var values = new List<object>();
+            string where = CreateWhere(typeof(T), filter, values);
+            if (!string.IsNullOrWhiteSpace(where))
+            {
+                list = list.Where(FilterConfig, where, values.ToArray());
+            }
+        }
+
+        /// <summary>
+        /// Joins the children with the node's Logic, leaving out groups that build nothing; null
+        /// when nothing was built.
+        /// </summary>
+        private string CreateWhere(Type type, DataFilter rootFilter, List<object> values)
+        {
+            var parts = new List<string>();
+            foreach (var filter in rootFilter.Filters)
+            {
+                var part = filter.Filters.Count == 0 ? BuildWherePredicate(type, filter, values) : CreateWhere(type, filter, values);
+                if (part != null)
+                {
+                    parts.Add(part);
+                }
+            }
+            if (parts.Count == 0)
+            {
+                return null;
+            }
+            return "(" + (parts.Count == 1 ? parts[0] : string.Join(ToOperator(rootFilter.Logic), parts)) + ")";
+        }
+
+        private string BuildWherePredicate(Type type, DataFilter filter, List<object> values)
+        {
+            var property = type.GetProperty(filter.Field, PropertyFlags);
+            var propertyType = property?.PropertyType ?? typeof(string);
+            string field = property?.Name ?? filter.Field;
+            string parameter = "@" + values.Count;
+            string op = filter.Operator.ToLower();
+            switch (op)
+            {
+                case "eq":
+                case "equal":
+                case "notequal":
+                case "neq":
+                case "greaterthan":
+                case "greaterthanorequal":
+                case "gte":
+                case "gt":
+                case "lessthan":
+                case "lessthanorequal":
+                case "lte":
+                case "lt":
+                    {
+                        object value;
+                        bool isDate = filter.Value != null && filter.Value.Type == JTokenType.Date;
+                        if (isDate || filter.Format == "date" || filter.Format == "datetime")
+                        {
+                            // As in QueryRequestProcessor: a JSON date or a "date" format keeps the
+                            // day only, and "<=" becomes "<" the next day.
+                            var date = filter.Value.ToObject<DateTime>();
+                            if (isDate && ((JValue)filter.Value).Value is DateTimeOffset)
+                            {
+                                date = filter.Value.ToObject<DateTimeOffset>().LocalDateTime;
+                            }
+                            if (isDate || filter.Format == "date")
+                            {
+                                date = date.Date;
+                            }
+                            if (op == "lessthanorequal" || op == "lte")
+                            {
+                                op = "lessthan";
+                                date = date.AddDays(1);
+                            }
+                            value = date;
+                        }
+                        else if (filter.Value == null || filter.Value.Type == JTokenType.Null)
+                        {
+                            value = null;
+                        }
+                        else
+                        {
+                            value = filter.Value.ToObject(propertyType);
+                        }
+                        values.Add(value);
+                        return field + ToOperator(op) + parameter;
+                    }
+                case "startswith":
+                    values.Add(filter.ValueString);
+                    return AsText(field, propertyType, "StartsWith(" + parameter + ")");
+                case "endswith":
+                    values.Add(filter.ValueString);
+                    return AsText(field, propertyType, "EndsWith(" + parameter + ")");
+                case "contains":
+                    values.Add(filter.ValueString);
+                    return AsText(field, propertyType, "Contains(" + parameter + ")");
+                case "doesnotcontain":
+                    values.Add(filter.ValueString);
+                    return AsText(field, propertyType, "Contains(" + parameter + ")", "!");
+                default:
+                    throw new ArgumentException("This operator is not supported", filter.Operator);
+            }
+        }
+
+        /// <summary>
+        /// A text test on a field: a string field that is null never matches, as with LIKE in SQL,
+        /// and any other field is tested on its text.
+        /// </summary>
+        private static string AsText(string field, Type propertyType, string call, string not = "")
+        {
+            if (propertyType == typeof(string))
+            {
+                return "(" + field + " != null && " + not + field + "." + call + ")";
+            }
+            return not + field + ".ToString()." + call;
+        }
+
+        private static string ToOperator(string logic)
+        {
+            switch (logic.ToLower())
+            {
+                case "eq":
+                case "equal":
+                    return " == ";
+                case "neq":
+                case "notequal":
+                    return " != ";
+                case "gte":
+                case "greaterthanorequal":
+                    return " >= ";
+                case "gt":
+                case "greaterthan":
+                    return " > ";
+                case "lte":
+                case "lessthanorequal":
+                    return " <= ";
+                case "lt":
+                case "lessthan":
+                    return " < ";
+                case "or":
+                    return " or ";
+                case "and":
+                    return " and ";
+                default:
+                    throw new ArgumentException("This operator is not supported", logic);
+            }
+        }
+        #endregion Filter
+
+        #region Group
+        /// <summary>
+        /// The Key and Count of each group of the whole list.
+        /// </summary>
+        public IEnumerable ProcessGroupCount(DataRequest.Group group, IQueryable list)
+        {
+            return list.GroupBy(group.Field).Select("new (Key, Count() as Count)").ToDynamicList();
+        }
+
+        /// <summary>
+        /// The Key and Values of each group of the rows, in the order the rows come. The rows are
+        /// read first, since EF cannot translate a GroupBy that ends a query.
+        /// </summary>
+        public IEnumerable<object> ProcessGroup(DataRequest.Group group, IQueryable list)
+        {
+            return ((IEnumerable)list).Cast<object>().ToList()
+                .GroupBy(i => i.GetType().GetProperty(group.Field, PropertyFlags).GetValue(i))
+                .Select(i => new { i.Key, Values = i.ToList() })
+                .ToList();
+        }
+        #endregion Group
+
+        public int GetCount(IQueryable list)
+        {
+            return list.Count();
+        }
+
+        #region Sort
+        public void ProcessSorts<T>(List<DataRequest.SortColumn> sortColumns, ref IQueryable list)
+        {
+            if (sortColumns.Count > 0)
+            {
+                list = list.OrderBy(string.Join(", ", sortColumns.Select(i => i.ColumnName + (i.IsDescending ? " desc" : string.Empty))));
+            }
+        }
+
+        public void OrderByColumnName<T>(ref IQueryable list, string columnName)
+        {
+            list = list.OrderBy(columnName);
+        }
+
+        public void SkipTake(ref IQueryable list, int skip, int take)
+        {
+            list = list.Skip(skip).Take(take);
+        }
+        #endregion Sort
+
+        /// <summary>
+        /// Projects the rows to the listed fields, distinct when asked.
+        /// </summary>
+        public void ProcessSelect(IEnumerable<string> selectFields, ref IQueryable list, bool isDistinct)
+        {
+            list = list.Select("new (" + string.Join(", ", selectFields) + ")");
+            if (isDistinct)
+            {
+                list = list.Distinct();
+            }
+        }
+    }
+}

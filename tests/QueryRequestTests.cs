@@ -1,0 +1,159 @@
+using System.Data;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Microsoft.EntityFrameworkCore;
+using RalbeTor.DataAccess.Extensions;
+using RalbeTor.SqlServerStandIn;
+using Xunit;
+
+namespace RalbeTor.DataSource.Tests
+{
+    /// <summary>
+    /// Jobs 7 to 9 on the SQL Server stand-in over SQLite in memory, then the SQL rules.
+    /// </summary>
+    public class QueryRequestTests
+    {
+        private const string Version2016 = "13.0.4001.0";
+        private const string Version2008 = "10.50.1600.1";
+
+        private static SelectQueryRequest Query(string version, string sql)
+        {
+            var query = new SelectQueryRequest { SelectQuery = sql };
+            query.SetDb(PeopleContext.Create(new SqlServerStandInConnection("Data Source=:memory:", version)));
+            return query;
+        }
+
+        private static GenericWebApiManagerResponseMessageForGet Run(SelectQueryRequest query, DataRequest request)
+        {
+            var response = new GenericWebApiManagerResponseMessageForGet();
+            response.ManageRequest(query, request);
+            return response;
+        }
+
+        private static string[] Column(GenericWebApiManagerResponseMessageForGet response, string field = "Name")
+        {
+            return ((JArray)response.DataList).Select(i => (string)i[field]).ToArray();
+        }
+
+        private static DataFilter Leaf(string field, string op, JToken value)
+        {
+            return new DataFilter { Field = field, Operator = op, Value = value };
+        }
+
+        private static DataFilter Node(string logic, params DataFilter[] filters)
+        {
+            return new DataFilter { Logic = logic, Filters = filters.ToList() };
+        }
+
+        [Fact]
+        public void SqlGridPageFiltersSortsAndPages()
+        {
+            var query = Query(Version2016, "SELECT Id, Name, City, Age FROM People");
+            var request = new DataRequest { IsServerFiltering = true, IsServerSorting = true, IsServerPaging = true, Skip = 1, Take = 2 };
+            request.Filter = Node("and", Node("or", Leaf("City", "eq", "Paris"), Leaf("City", "eq", "London")), Leaf("Age", "gt", 24));
+            request.AddSortDesc("Age");
+
+            var response = Run(query, request);
+
+            Assert.Equal(new[] { "Ann", "Eve" }, Column(response));
+            Assert.Equal(new[] { "Ann", "Eve" }, response.Table.Rows.Cast<DataRow>().Select(i => (string)i["Name"]));
+            Assert.Equal((4, 1, 2), (response.Count, response.Skip, response.Take));
+        }
+
+        [Fact]
+        public void StoredQueryReturnsItsRowsAsJsonAndTable()
+        {
+            var query = Query(Version2016, "SELECT Name FROM People WHERE Age > @age ORDER BY Name");
+            query.IsStoredQuery = true;
+            query.Parameters.Add(new SelectQueryParameter { Name = "@age", Value = 30 });
+
+            var response = Run(query, new DataRequest());
+
+            Assert.Equal(new[] { "Cem", "Dan" }, Column(response));
+            Assert.Equal(2, response.Table.Rows.Count);
+        }
+
+        [Theory, InlineData("13.0.4001.0", 2016), InlineData("10.50.1600.1", 2008), InlineData("15.0.2000.5", 0)]
+        public void ServerVersionIsTheReleaseYear(string version, int year)
+        {
+            var connection = new SqlServerStandInConnection("Data Source=:memory:", version);
+            var query = new SelectQueryRequest();
+            query.SetDb(new PeopleContext(new DbContextOptionsBuilder<PeopleContext>().UseSqlite(connection).Options));
+
+            Assert.Equal(year, query.GetServerVersion());
+            Assert.Equal(ConnectionState.Closed, connection.State);
+        }
+
+        [Fact]
+        public void AndOrFiltersWithContainsAndStartsWithSendValuesAsParameters()
+        {
+            var query = Query(Version2016, "SELECT Name, City FROM People");
+            var request = new DataRequest { IsServerFiltering = true, IsServerSorting = true };
+            request.Filter = Node("and", Node("or", Leaf("Name", "startswith", "A"), Leaf("Name", "contains", "v")), Leaf("City", "neq", "Rome"));
+            request.AddSort("Name");
+
+            var response = Run(query, request);
+
+            Assert.Equal(new[] { "Ann", "Eve" }, Column(response));
+            Assert.Equal(new object[] { "A", "v", "Rome" }, query.Parameters.Select(i => i.Value));
+            Assert.DoesNotContain("Rome", query.SelectQuery);
+        }
+
+        [Theory, InlineData(Version2016), InlineData(Version2008)]
+        public void SortAndPagingOnEitherVersion(string version)
+        {
+            var request = new DataRequest { IsServerSorting = true, IsServerPaging = true, Skip = 1, Take = 2 };
+            request.AddSortDesc("Name");
+
+            var response = Run(Query(version, "SELECT Name FROM People"), request);
+
+            Assert.Equal(new[] { "Eve", "Dan" }, Column(response));
+            Assert.Equal(6, response.Count);
+        }
+
+        [Fact]
+        public void DistinctSelectIsCounted()
+        {
+            var request = new DataRequest { IsServerPaging = true, IsDistinct = true, SelectFields = new[] { "City", "City" }, Take = 10 };
+
+            var response = Run(Query(Version2016, "SELECT * FROM People"), request);
+
+            Assert.Equal(new[] { "London", "Paris", "Rome" }, Column(response, "City"));
+            Assert.Equal(3, response.Count);
+        }
+
+        [Fact]
+        public void GroupingSumsEachGroupAndCollapsesOne()
+        {
+            var request = new DataRequest { IsServerSorting = true, IsServerPaging = true, Take = 10 };
+            request.AddSort("Name");
+            request.Grouping = new DataRequest.Group { Field = "City", CollapsedKeys = new object[] { "London" } };
+            request.Grouping.Aggregates.Add(new DataRequest.GroupAggregate { Field = "Age", Title = "Total", Function = DataRequest.GroupAggregateFunctions.Sum });
+
+            var response = Run(Query(Version2016, "SELECT Name, City, Age FROM People"), request);
+
+            var rows = ((JArray)response.DataList).Select(i => i["isGroup"] == null ? (string)i["Name"] : $"[{i["Key"]} {i["Count"]} {i["Aggregates"][0]["Value"]}{((bool)i["IsCollapsed"] ? " c" : "")}]");
+            Assert.Equal(new[] { "[London 2 53 c]", "[Paris 3 93]", "Ann", "Cem", "Fay", "[Rome 1 35]", "Dan" }, rows);
+            Assert.Equal(5, response.Count);
+            Assert.Equal(4, response.Table.Rows.Count);
+        }
+
+        [Fact]
+        public void StoredQueryRunsPreSelectAndPostQueryAsOneBatch()
+        {
+            var db = PeopleContext.Create(new SqlServerStandInConnection("Data Source=:memory:", Version2016));
+            var query = new SelectQueryRequest
+            {
+                PreQuery = "CREATE TEMP TABLE Picked (Name TEXT); INSERT INTO Picked SELECT Name FROM People WHERE City = 'Rome';",
+                SelectQuery = "SELECT Name FROM Picked;",
+                PostQuery = "DROP TABLE Picked;"
+            };
+            query.SetDb(db);
+
+            var result = new QueryRequestProcessor(2016).Execute(query);
+
+            Assert.Equal("Dan", (string)result.Item1.Single()["Name"]);
+            Assert.Equal(0L, db.SelectQuery("SELECT COUNT(*) FROM sqlite_temp_master", new SelectQueryOptions()).Rows[0][0]);
+        }
+    }
+}

@@ -51,7 +51,10 @@ namespace RalbeTor.DataAccess.Extensions
             using (var command = connection.CreateCommand())
             {
                 command.CommandText = sql;
-                command.Transaction = transaction;
+                if (transaction != null)
+                {
+                    command.Transaction = transaction;
+                }
                 foreach (var item in options.Parameters)
                 {
                     var parameter = command.CreateParameter();

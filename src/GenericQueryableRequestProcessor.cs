@@ -16,9 +16,10 @@ namespace RalbeTor.DataSource
     {
         private const BindingFlags PropertyFlags = BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase;
         /// <summary>
-        /// Lets a text test call ToString on a field that is not a string.
+        /// Lets a text test call ToString on a field that is not a string, and keeps the values
+        /// as parameters when EF Core turns the expression into SQL.
         /// </summary>
-        private static readonly ParsingConfig FilterConfig = new ParsingConfig { AllowEqualsAndToStringMethodsOnObject = true };
+        private static readonly ParsingConfig FilterConfig = new ParsingConfig { AllowEqualsAndToStringMethodsOnObject = true, UseParameterizedNamesInDynamicQuery = true };
 
         #region Filter
         /// <summary>

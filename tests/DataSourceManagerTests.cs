@@ -87,7 +87,7 @@ namespace RalbeTor.DataSource.Tests
 
             Assert.Equal(new[] { "Dan", "Ann" }, Rows(response));
             Assert.Equal((5, 1, 2), (response.Count, response.Skip, response.Take));
-            Assert.Equal(JToken.Parse("{\"Count\": 5, \"Age\": 159}"), response.Summary);
+            Assert.Equal("{\"Count\":5,\"Age\":159}", response.Summary.ToString(Newtonsoft.Json.Formatting.None));
             Assert.Equal(new[] { "response", "items" }, controller.Calls);
             Assert.Same(request, controller.Seen.Request);
             Assert.Equal(7, controller.Seen.Get<int>("tenant"));

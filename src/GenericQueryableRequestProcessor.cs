@@ -54,7 +54,7 @@ namespace RalbeTor.DataSource
             {
                 return null;
             }
-            return "(" + (parts.Count == 1 ? parts[0] : string.Join(ToOperator(rootFilter.Logic), parts)) + ")";
+            return "(" + (parts.Count == 1 ? parts[0] : string.Join(QueryRequestProcessor.ToSQLOperator(rootFilter.Logic), parts)) + ")";
         }
 
         private string BuildWherePredicate(Type type, DataFilter filter, List<object> values)
@@ -110,7 +110,7 @@ namespace RalbeTor.DataSource
                             value = filter.Value.ToObject(propertyType);
                         }
                         values.Add(value);
-                        return field + ToOperator(op) + parameter;
+                        return field + QueryRequestProcessor.ToSQLOperator(op) + parameter;
                     }
                 case "startswith":
                     values.Add(filter.ValueString);
@@ -142,36 +142,6 @@ namespace RalbeTor.DataSource
             return not + field + ".ToString()." + call;
         }
 
-        private static string ToOperator(string logic)
-        {
-            switch (logic.ToLower())
-            {
-                case "eq":
-                case "equal":
-                    return " == ";
-                case "neq":
-                case "notequal":
-                    return " != ";
-                case "gte":
-                case "greaterthanorequal":
-                    return " >= ";
-                case "gt":
-                case "greaterthan":
-                    return " > ";
-                case "lte":
-                case "lessthanorequal":
-                    return " <= ";
-                case "lt":
-                case "lessthan":
-                    return " < ";
-                case "or":
-                    return " or ";
-                case "and":
-                    return " and ";
-                default:
-                    throw new ArgumentException("This operator is not supported", logic);
-            }
-        }
         #endregion Filter
 
         #region Group

@@ -205,7 +205,7 @@ namespace RalbeTor.DataSource
         /// Maps both comparison operators and group logic ("and"/"or"). Matching ignores case. Any
         /// other value throws.
         /// </summary>
-        private string ToSQLOperator(string logic)
+        internal static string ToSQLOperator(string logic)
         {
             switch (logic.ToLower())
             {

@@ -113,16 +113,16 @@ namespace RalbeTor.DataSource
                         return field + QueryRequestProcessor.ToSQLOperator(op) + parameter;
                     }
                 case "startswith":
-                    values.Add(filter.ValueString);
+                    values.Add(filter.ValueString?.ToLower());
                     return AsText(field, propertyType, "StartsWith(" + parameter + ")");
                 case "endswith":
-                    values.Add(filter.ValueString);
+                    values.Add(filter.ValueString?.ToLower());
                     return AsText(field, propertyType, "EndsWith(" + parameter + ")");
                 case "contains":
-                    values.Add(filter.ValueString);
+                    values.Add(filter.ValueString?.ToLower());
                     return AsText(field, propertyType, "Contains(" + parameter + ")");
                 case "doesnotcontain":
-                    values.Add(filter.ValueString);
+                    values.Add(filter.ValueString?.ToLower());
                     return AsText(field, propertyType, "Contains(" + parameter + ")", "!");
                 default:
                     throw new ArgumentException("This operator is not supported", filter.Operator);
@@ -130,16 +130,17 @@ namespace RalbeTor.DataSource
         }
 
         /// <summary>
-        /// A text test on a field: a string field that is null never matches, as with LIKE in SQL,
-        /// and any other field is tested on its text.
+        /// A text test on a field that ignores case, as LIKE does on SQL Server: the value comes
+        /// lower-cased, a string field that is null never matches, and any other field is tested
+        /// on its text.
         /// </summary>
         private static string AsText(string field, Type propertyType, string call, string not = "")
         {
             if (propertyType == typeof(string))
             {
-                return "(" + field + " != null && " + not + field + "." + call + ")";
+                return "(" + field + " != null && " + not + field + ".ToLower()." + call + ")";
             }
-            return not + field + ".ToString()." + call;
+            return not + field + ".ToString().ToLower()." + call;
         }
 
         #endregion Filter
@@ -172,8 +173,14 @@ namespace RalbeTor.DataSource
         }
 
         #region Sort
+        /// <summary>
+        /// The last sort, made again after a distinct select.
+        /// </summary>
+        private List<DataRequest.SortColumn> sorts = new List<DataRequest.SortColumn>();
+
         public void ProcessSorts<T>(List<DataRequest.SortColumn> sortColumns, ref IQueryable list)
         {
+            sorts = sortColumns;
             if (sortColumns.Count > 0)
             {
                 list = list.OrderBy(string.Join(", ", sortColumns.Select(i => i.ColumnName + (i.IsDescending ? " desc" : string.Empty))));
@@ -192,7 +199,8 @@ namespace RalbeTor.DataSource
         #endregion Sort
 
         /// <summary>
-        /// Projects the rows to the listed fields, distinct when asked.
+        /// Projects the rows to the listed fields, distinct when asked. EF Core drops an order
+        /// that stands before Distinct, so the sort on the selected fields is made again after it.
         /// </summary>
         public void ProcessSelect(IEnumerable<string> selectFields, ref IQueryable list, bool isDistinct)
         {
@@ -200,6 +208,7 @@ namespace RalbeTor.DataSource
             if (isDistinct)
             {
                 list = list.Distinct();
+                ProcessSorts<object>(sorts.Where(i => selectFields.Contains(i.ColumnName, StringComparer.OrdinalIgnoreCase)).ToList(), ref list);
             }
         }
     }

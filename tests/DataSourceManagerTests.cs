@@ -118,9 +118,9 @@ namespace RalbeTor.DataSource.Tests
         [Theory, InlineData(false), InlineData(true)]
         public async Task LookupListSearchesTheSearchableFields(bool useEf)
         {
-            var response = await Manager(PeopleController.Create(useEf)).GetSelectDataItems(Select("a", false, null));
+            var response = await Manager(PeopleController.Create(useEf)).GetSelectDataItems(Select("AN", false, null));
 
-            Assert.Equal(new[] { "Dan", "Fay" }, Rows(response));
+            Assert.Equal(new[] { "Ann", "Dan" }, Rows(response));
             Assert.Equal(2, response.Count);
         }
 
@@ -129,9 +129,15 @@ namespace RalbeTor.DataSource.Tests
         {
             var all = await Manager(PeopleController.Create(useEf)).GetFilterDataItems(Dropdown(null, false));
             var searched = await Manager(PeopleController.Create(useEf)).GetFilterDataItems(Dropdown("o", false));
+            var descending = Dropdown(null, false);
+            descending.AllowSorting = true;
+            descending.SortFields = new[] { new DataSourceOrder { Field = "City", IsDescending = true } };
+            descending.Pager.Skip = 1;
+            var sorted = await Manager(PeopleController.Create(useEf)).GetFilterDataItems(descending);
 
             Assert.Equal(new[] { "London", "Paris", "Rome" }, Rows(all, "City"));
             Assert.Equal(new[] { "London", "Rome" }, Rows(searched, "City"));
+            Assert.Equal(new[] { "Paris", "London" }, Rows(sorted, "City"));
             Assert.Equal(2, searched.Count);
         }
 

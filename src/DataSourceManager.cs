@@ -177,6 +177,7 @@ namespace RalbeTor.DataSource
             {
                 var nestableRequest = request as DataSourceNestableRequest;
 
+                genericRequest.IsServerFiltering = true;
                 genericRequest.Filter.Filters.Add(new DataFilter
                 {
                     Field = nestableRequest.ParentField,

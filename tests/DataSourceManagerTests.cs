@@ -180,11 +180,13 @@ namespace RalbeTor.DataSource.Tests
             var listed = await Get(new DataSourceRequest(), cities, born);
             var openEnded = await Get(new DataSourceRequest(), cities, fromAge26);
             var children = await Get(new DataSourceNestableRequest { ParentField = "City", ParentValue = "Paris" }, fromAge26);
+            var onlyParent = await manager.GetDataItems(new DataSourceNestableRequest { ParentField = "City", ParentValue = "Rome" });
 
             // Bob, born in the morning of the last day, is inside the date range.
             Assert.Equal(new[] { "Bob", "Eve" }, Rows(listed));
             Assert.Equal(new[] { "Ann", "Cem", "Eve" }, Rows(openEnded));
             Assert.Equal(new[] { "Ann", "Cem" }, Rows(children));
+            Assert.Equal(new[] { "Dan" }, Rows(onlyParent));
         }
 
         [Theory, InlineData(false), InlineData(true)]

@@ -113,17 +113,13 @@ namespace RalbeTor.DataSource
                         return field + QueryRequestProcessor.ToSQLOperator(op) + parameter;
                     }
                 case "startswith":
-                    values.Add(filter.ValueString?.ToLower());
-                    return AsText(field, propertyType, "StartsWith(" + parameter + ")");
+                    return AsText(field, propertyType, "StartsWith", filter, values);
                 case "endswith":
-                    values.Add(filter.ValueString?.ToLower());
-                    return AsText(field, propertyType, "EndsWith(" + parameter + ")");
+                    return AsText(field, propertyType, "EndsWith", filter, values);
                 case "contains":
-                    values.Add(filter.ValueString?.ToLower());
-                    return AsText(field, propertyType, "Contains(" + parameter + ")");
+                    return AsText(field, propertyType, "Contains", filter, values);
                 case "doesnotcontain":
-                    values.Add(filter.ValueString?.ToLower());
-                    return AsText(field, propertyType, "Contains(" + parameter + ")", "!");
+                    return AsText(field, propertyType, "Contains", filter, values, "!");
                 default:
                     throw new ArgumentException("This operator is not supported", filter.Operator);
             }
@@ -134,8 +130,10 @@ namespace RalbeTor.DataSource
         /// lower-cased, a string field that is null never matches, and any other field is tested
         /// on its text.
         /// </summary>
-        private static string AsText(string field, Type propertyType, string call, string not = "")
+        private static string AsText(string field, Type propertyType, string method, DataFilter filter, List<object> values, string not = "")
         {
+            string call = method + "(@" + values.Count + ")";
+            values.Add(filter.ValueString?.ToLower());
             if (propertyType == typeof(string))
             {
                 return "(" + field + " != null && " + not + field + ".ToLower()." + call + ")";

@@ -352,6 +352,7 @@ namespace RalbeTor.DataSource
                         }
                         var list = genericResonse.DataList as IEnumerable<T>;
                         list = list.Where(i => request.Values.Any(j => j.ToString() == itemProperty.GetValue(i).ToString()));
+                        response.Count = list.Count();
 
                         // Paging is applied here by hand because it was switched off only for this
                         // in-memory filtering.

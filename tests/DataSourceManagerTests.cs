@@ -225,6 +225,7 @@ namespace RalbeTor.DataSource.Tests
 
             Assert.Equal(new[] { "Bob", "Dan" }, Rows(few));
             Assert.Equal(new[] { "Dan", "Eve" }, Rows(many));
+            Assert.Equal(4, many.Count);
         }
 
         [Theory, InlineData(false), InlineData(true)]

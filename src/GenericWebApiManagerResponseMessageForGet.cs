@@ -76,7 +76,8 @@ namespace RalbeTor.DataSource
 
                     foreach (var g in counts)
                     {
-                        string key = g.Key.ToString();
+                        // A null key becomes "", the text that ProcessGroup's DBNull key gives.
+                        string key = Convert.ToString(g.Key);
 
                         string currentGroupKey = null;
 
@@ -249,13 +250,12 @@ namespace RalbeTor.DataSource
                                     foreach (var position in keys)
                                     {
                                         // The header goes before the first placed group whose key
-                                        // sorts after it, and that group's recorded position moves
-                                        // down by one for the inserted row.
+                                        // sorts after it, and every group whose key sorts after it
+                                        // moves down by one for the inserted row.
                                         if (string.Compare(position.Key.ToString(), key) > 0)
                                         {
-                                            index = position.Value;
-                                            positions[position.Key] = index + 1;
-                                            break;
+                                            index = Math.Min(index, position.Value);
+                                            positions[position.Key] = position.Value + 1;
                                         }
                                     }
 
@@ -434,11 +434,14 @@ namespace RalbeTor.DataSource
 
                 foreach (dynamic g in counts)
                 {
-                    groups.Add(g.Key, new GroupInfo
+                    // A dictionary takes no null key, so a null key stands in it as DBNull.
+                    groups.Add(g.Key ?? DBNull.Value, new GroupInfo
                     {
                         Key = g.Key,
                         Count = g.Count,
-                        IsCurrent = g.Key == request.Grouping.CurrentKey,
+                        // Compared as objects: a dynamic == finds no operator for a value-type
+                        // key and an object.
+                        IsCurrent = (object)g.Key == request.Grouping.CurrentKey,
                     });
                 }
 
@@ -529,10 +532,13 @@ namespace RalbeTor.DataSource
                     {
                         var groupCount = Enumerable.Count(result.Values);
 
-                        GroupInfo group = groups[result.Key];
+                        GroupInfo group = groups[result.Key ?? DBNull.Value];
 
                         data.Add(new { isGroup = true, group.IsCollapsed, Key = group.Key, group.Count, group.Aggregates, Start = group.Start, FinishIndex = group.Start + (groupCount - 1) });
-                        positions.Add(result.Key, data.Count);
+                        // A null key sorts before every other, so no collapsed header goes before
+                        // it and it needs no position.
+                        if (result.Key != null)
+                            positions.Add(result.Key, data.Count);
 
                         data.AddRange(result.Values);
                     }
@@ -549,11 +555,10 @@ namespace RalbeTor.DataSource
 
                             foreach (var position in keys)
                             {
-                                if (string.Compare(position.Key.ToString(), group.Key.ToString()) > 0)
+                                if (Comparer<object>.Default.Compare(position.Key, group.Key) > 0)
                                 {
-                                    index = position.Value;
-                                    positions[position.Key] = index + 1;
-                                    break;
+                                    index = Math.Min(index, position.Value);
+                                    positions[position.Key] = position.Value + 1;
                                 }
                             }
 
@@ -572,7 +577,7 @@ namespace RalbeTor.DataSource
 
                     foreach (dynamic result in results)
                     {
-                        GroupInfo group = groups[result.Key];
+                        GroupInfo group = groups[result.Key ?? DBNull.Value];
 
                         data.Add(new { isGroup = true, group.IsCollapsed, Key = group.Key, group.Aggregates, group.Count, Start = 1, FinishIndex = group.Count });
 

@@ -97,10 +97,14 @@ namespace RalbeTor.DataSource.Tests
         [Theory, InlineData(false), InlineData(true)]
         public async Task GroupedPagePutsHeadersBeforeTheirRows(bool useEf)
         {
-            var response = await Manager(PeopleController.Create(useEf)).GetDataItems(Grouped(0, 10));
+            var controller = PeopleController.Create(useEf);
+            var response = await Manager(controller).GetDataItems(Grouped(0, 10));
+            await controller.Insert(new Person { Id = 7, Name = "Gus", Age = 9 });
+            var withNull = await Manager(controller).GetDataItems(Grouped(0, 2));
 
             Assert.Equal(new[] { "[London 2 1-2]", "Bob", "Eve", "[Paris 3 1-3]", "Ann", "Cem", "Fay", "[Rome 1 1-1]", "Dan" }, Rows(response));
             Assert.Equal(6, response.Count);
+            Assert.Equal(new[] { "[ 1 1-1]", "Gus", "[London 2 1-1]", "Bob" }, Rows(withNull));
         }
 
         [Theory, InlineData(false), InlineData(true)]
@@ -200,12 +204,19 @@ namespace RalbeTor.DataSource.Tests
         [Theory, InlineData(false), InlineData(true)]
         public async Task CollapsedGroupIsAHeaderOnlyAndPagesCrossGroups(bool useEf)
         {
-            var first = await Manager(PeopleController.Create(useEf)).GetDataItems(Grouped(0, 3, "London"));
-            var second = await Manager(PeopleController.Create(useEf)).GetDataItems(Grouped(3, 3, "London"));
+            var controller = PeopleController.Create(useEf);
+            var first = await Manager(controller).GetDataItems(Grouped(0, 3, "London"));
+            var second = await Manager(controller).GetDataItems(Grouped(3, 3, "London"));
+            await controller.Insert(new Person { Id = 7, Name = "Gus", City = "Oslo", Age = 9 });
+            var byAge = Grouped(0, 20, 22, 30);
+            byAge.Group.GroupBy = "Age";
+            var ages = await Manager(controller).GetDataItems(byAge);
 
             Assert.Equal(new[] { "[London 2 1-2 c]", "[Paris 3 1-2]", "Ann", "Cem" }, Rows(first));
             Assert.Equal(new[] { "[Paris 3 3-3]", "Fay", "[Rome 1 1-1]", "Dan" }, Rows(second));
             Assert.Equal(5, first.Count);
+            // Two collapsed headers, each before the next key in number order.
+            Assert.Equal(new[] { "[9 1 1-1]", "Gus", "[22 1 1-1 c]", "[25 1 1-1]", "Bob", "[28 1 1-1]", "Eve", "[30 1 1-1 c]", "[35 1 1-1]", "Dan", "[41 1 1-1]", "Cem" }, Rows(ages));
         }
 
         [Theory, InlineData(false), InlineData(true)]

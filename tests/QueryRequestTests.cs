@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -130,12 +131,23 @@ namespace RalbeTor.DataSource.Tests
             request.Grouping = new DataRequest.Group { Field = "City", CollapsedKeys = new object[] { "London" } };
             request.Grouping.Aggregates.Add(new DataRequest.GroupAggregate { Field = "Age", Title = "Total", Function = DataRequest.GroupAggregateFunctions.Sum });
 
+            var byAge = new DataRequest { IsServerSorting = true, IsServerPaging = true, Take = 10 };
+            byAge.Grouping = new DataRequest.Group { Field = "Age", CollapsedKeys = new object[] { "22", "30" } };
+            var db = PeopleContext.Create(new SqlServerStandInConnection("Data Source=:memory:", Version2016));
+            db.People.Add(new Person { Id = 7, Name = "Gus", Age = 9 });
+            db.SaveChanges();
+            var withNull = new SelectQueryRequest { SelectQuery = "SELECT Name, City FROM People" };
+            withNull.SetDb(db);
+            IEnumerable<string> Rows(GenericWebApiManagerResponseMessageForGet response) => ((JArray)response.DataList).Select(i => i["isGroup"] == null ? (string)i["Name"]
+                : $"[{i["Key"]} {i["Count"]}{string.Concat(i["Aggregates"].Select(a => " " + a["Value"]))}{((bool)i["IsCollapsed"] ? " c" : "")}]");
+
             var response = Run(Query(Version2016, "SELECT Name, City, Age FROM People"), request);
 
-            var rows = ((JArray)response.DataList).Select(i => i["isGroup"] == null ? (string)i["Name"] : $"[{i["Key"]} {i["Count"]} {i["Aggregates"][0]["Value"]}{((bool)i["IsCollapsed"] ? " c" : "")}]");
-            Assert.Equal(new[] { "[London 2 53 c]", "[Paris 3 93]", "Ann", "Cem", "Fay", "[Rome 1 35]", "Dan" }, rows);
+            Assert.Equal(new[] { "[London 2 53 c]", "[Paris 3 93]", "Ann", "Cem", "Fay", "[Rome 1 35]", "Dan" }, Rows(response));
             Assert.Equal(5, response.Count);
             Assert.Equal(4, response.Table.Rows.Count);
+            Assert.Equal(new[] { "[22 1 c]", "[25 1]", "Bob", "[28 1]", "Eve", "[30 1 c]", "[35 1]", "Dan", "[41 1]", "Cem" }, Rows(Run(Query(Version2016, "SELECT Name, Age FROM People"), byAge)));
+            Assert.Equal(new[] { "[ 1]", "Gus", "[London 2]", "Bob" }, Rows(Run(withNull, new DataRequest { IsServerSorting = true, IsServerPaging = true, Take = 2, Grouping = new DataRequest.Group { Field = "City" } })));
         }
 
         [Fact]

@@ -80,11 +80,12 @@ namespace RalbeTor.DataSource
                 case "lt":
                     {
                         object value;
-                        bool isDate = filter.Value != null && filter.Value.Type == JTokenType.Date;
+                        bool isDate = filter.Value != null && filter.Value.Type == JTokenType.Date && filter.Format != "datetime";
                         if (isDate || filter.Format == "date" || filter.Format == "datetime")
                         {
                             // As in QueryRequestProcessor: a JSON date or a "date" format keeps the
-                            // day only, and "<=" becomes "<" the next day.
+                            // day only, and then "<=" becomes "<" the next day; the "datetime"
+                            // format keeps the time and the bound as given.
                             var date = filter.Value.ToObject<DateTime>();
                             if (isDate && ((JValue)filter.Value).Value is DateTimeOffset)
                             {
@@ -94,7 +95,7 @@ namespace RalbeTor.DataSource
                             {
                                 date = date.Date;
                             }
-                            if (op == "lessthanorequal" || op == "lte")
+                            if ((isDate || filter.Format == "date") && (op == "lessthanorequal" || op == "lte"))
                             {
                                 op = "lessthan";
                                 date = date.AddDays(1);

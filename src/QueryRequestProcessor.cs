@@ -108,7 +108,7 @@ namespace RalbeTor.DataSource
                         switch (filter.Value.Type)
                         {
                             case JTokenType.Integer:
-                                value = filter.Value.ToObject<int>();
+                                value = filter.Value.ToObject<long>();
                                 break;
                             case JTokenType.Float:
                                 value = filter.Value.ToObject<double>();
@@ -116,7 +116,9 @@ namespace RalbeTor.DataSource
                             case JTokenType.Boolean:
                                 value = filter.Value.ToObject<bool>();
                                 break;
-                            case JTokenType.Date:
+                            // A JSON date is a day, unless the "datetime" format asks for its time
+                            // too: then it is read below as the format says.
+                            case JTokenType.Date when filter.Format != "datetime":
                                 {
                                     // A DateTimeOffset is turned into local time before its date
                                     // is taken, so the day used is the server's local day, not the
@@ -127,7 +129,7 @@ namespace RalbeTor.DataSource
                                     // over the same filter sees "lessthan" and does not shift
                                     // again. For example, lte 2024-03-05 becomes < 2024-03-06,
                                     // which keeps rows from any time on the 5th.
-                                    if (filter.Operator == "lessthanorequal" || filter.Operator == "lte")
+                                    if (filter.Operator.ToLower() == "lessthanorequal" || filter.Operator.ToLower() == "lte")
                                     {
                                         filter.Operator = "lessthan";
                                         date = date.AddDays(1);
@@ -149,10 +151,10 @@ namespace RalbeTor.DataSource
                                     {
                                         dtValue = dtValue.Date;
                                     }
-                                    // The same in-place rewrite to "lessthan" plus one day as for
-                                    // JSON dates. With the "datetime" format the time part is
-                                    // kept, so the bound moves exactly 24 hours.
-                                    if (filter.Operator == "lessthanorequal" || filter.Operator == "lte")
+                                    // With the "date" format, the same in-place rewrite to
+                                    // "lessthan" plus one day as for JSON dates. The "datetime"
+                                    // format keeps the time part, so its bound stays as given.
+                                    if (filter.Format == "date" && (filter.Operator.ToLower() == "lessthanorequal" || filter.Operator.ToLower() == "lte"))
                                     {
                                         filter.Operator = "lessthan";
                                         dtValue = dtValue.AddDays(1);

@@ -180,6 +180,8 @@ namespace RalbeTor.DataSource.Tests
             var cities = new DataSourceFilter { Field = "City", Operator = "eq", Value = new JArray("Paris", "London") };
             var born = new DataSourceFilter { Field = "Born", Operator = "between", Format = "date", Value = new JArray("1995-01-01", "1999-02-10") };
             var fromAge26 = new DataSourceFilter { Field = "Age", Operator = "btw", Value = new JArray(26, "") };
+            var beforeEight = new DataSourceFilter { Field = "Born", Operator = "lte", Format = "datetime", Value = "1999-02-10T08:00:00" };
+            var bornByTime = new DataSourceFilter { Field = "Born", Operator = "between", Format = "datetime", Value = new JArray(new DateTime(1995, 1, 1), new DateTime(1999, 2, 10, 8, 0, 0)) };
 
             var listed = await Get(new DataSourceRequest(), cities, born);
             var openEnded = await Get(new DataSourceRequest(), cities, fromAge26);
@@ -191,6 +193,9 @@ namespace RalbeTor.DataSource.Tests
             Assert.Equal(new[] { "Ann", "Cem", "Eve" }, Rows(openEnded));
             Assert.Equal(new[] { "Ann", "Cem" }, Rows(children));
             Assert.Equal(new[] { "Dan" }, Rows(onlyParent));
+            // A "datetime" bound keeps its time, so Bob, born at half past eight, is outside.
+            Assert.Equal(new[] { "Ann", "Cem", "Dan", "Eve" }, Rows(await Get(new DataSourceRequest(), beforeEight)));
+            Assert.Equal(new[] { "Eve" }, Rows(await Get(new DataSourceRequest(), bornByTime)));
         }
 
         [Theory, InlineData(false), InlineData(true)]

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Linq;
@@ -98,6 +99,25 @@ namespace RalbeTor.DataSource.Tests
             Assert.Equal(new[] { "Ann", "Eve" }, Column(response));
             Assert.Equal(new object[] { "A", "v", "Rome" }, query.Parameters.Select(i => i.Value));
             Assert.DoesNotContain("Rome", query.SelectQuery);
+        }
+
+        [Fact]
+        public void DateBoundsFollowTheirFormatAndIntegersMayExceed32Bits()
+        {
+            string[] Names(params DataFilter[] filters)
+            {
+                var request = new DataRequest { IsServerFiltering = true, IsServerSorting = true, Filter = Node("and", filters) };
+                request.AddSort("Name");
+                return Column(Run(Query(Version2016, "SELECT Id, Name, Born FROM People"), request));
+            }
+            var datetime = new DataFilter { Field = "Born", Operator = "lte", Format = "datetime", Value = "1999-02-10T08:00:00" };
+
+            // A day bound takes in the whole day, whatever the case of the operator; a "datetime"
+            // bound keeps its time. Bob was born at half past eight.
+            Assert.Equal(new[] { "Ann", "Bob", "Cem", "Dan", "Eve" }, Names(Leaf("Born", "LTE", new DateTime(1999, 2, 10)), Leaf("Id", "lt", 10000000000)));
+            Assert.Equal(new[] { "Ann", "Cem", "Dan", "Eve" }, Names(datetime));
+            datetime.Value = new DateTime(1999, 2, 10, 8, 0, 0);
+            Assert.Equal(new[] { "Ann", "Cem", "Dan", "Eve" }, Names(datetime));
         }
 
         [Theory, InlineData(Version2016), InlineData(Version2008)]

@@ -17,6 +17,12 @@ namespace RalbeTor.DataSource
         private int sqlVersion { get; set; }
 
         /// <summary>
+        /// The last sort, on the fields still selected; paging on 2008 and older numbers the rows
+        /// by it.
+        /// </summary>
+        private List<DataRequest.SortColumn> sorts = new List<DataRequest.SortColumn>();
+
+        /// <summary>
         /// Doubles ']' so a name can sit inside [ ] brackets. A null name stays null.
         /// </summary>
         private static string EscapeName(string name)
@@ -460,7 +466,7 @@ namespace RalbeTor.DataSource
         #region Sort
         internal void ProcessSorts(List<DataRequest.SortColumn> sortColumns, SelectQueryRequest query)
         {
-
+            sorts = sortColumns;
             string columns = string.Empty;
             foreach (var item in sortColumns)
             {
@@ -517,16 +523,20 @@ namespace RalbeTor.DataSource
                 }
                 else
                 {
+                    // The rows are numbered in the sort's order (with no sort, CURRENT_TIMESTAMP
+                    // gives none), and the page comes back in that order.
+                    string order = string.Join(",", sorts.Select(i => "[" + EscapeName(i.ColumnName) + "]" + (i.IsDescending ? " DESC" : string.Empty)));
                     string rowNumber = Guid.NewGuid().ToString().Replace("-", string.Empty);
                     query.SelectQuery = $@"                    
                       SELECT *
                         FROM
                         (
                             SELECT A.*,
-                                   ROW_NUMBER() OVER (ORDER BY CURRENT_TIMESTAMP) AS [{rowNumber}]
+                                   ROW_NUMBER() OVER (ORDER BY {(order.Length > 0 ? order : "CURRENT_TIMESTAMP")}) AS [{rowNumber}]
                             FROM ({query.SelectQuery}) A
                         ) A
                         WHERE [{rowNumber}] BETWEEN {skip + 1} AND {take + skip}
+                        ORDER BY [{rowNumber}]
                         ";
                 }
             }
@@ -577,6 +587,7 @@ namespace RalbeTor.DataSource
         /// </summary>
         internal void ProcessSelect(IEnumerable<string> selectFields, SelectQueryRequest query, bool isDistinct)
         {
+            sorts = sorts.Where(i => selectFields.Contains(i.ColumnName, StringComparer.OrdinalIgnoreCase)).ToList();
             if (!string.IsNullOrWhiteSpace(query.SelectQuery))
             {
                 query.SelectQuery = $@"

@@ -351,13 +351,14 @@ namespace RalbeTor.DataSource
                             
                             foreach (DataColumn column in Table.Columns)
                             {
-                                JValue value = (JValue)item[column.ColumnName];
+                                // An array or object goes in as its token; a plain value as its value.
+                                object value = item[column.ColumnName] is JValue jValue ? jValue.Value : item[column.ColumnName];
 
-                                if (value.Value == null)
+                                if (value == null)
                                     row[column.ColumnName] = DBNull.Value;
 
                                 else
-                                    row[column.ColumnName] = value.Value;
+                                    row[column.ColumnName] = value;
                             }
 
                             Table.Rows.Add(row);
@@ -379,7 +380,7 @@ namespace RalbeTor.DataSource
                     return typeof(IEnumerable);
 
                 case JTokenType.Integer:
-                    return typeof(int);
+                    return typeof(long);
 
                 case JTokenType.Float:
                     return typeof(double);

@@ -16,7 +16,7 @@ namespace RalbeTor.DataSource
         public string Operator { get; set; }
         public JToken Value { get; set; }
 
-        internal bool IsEnumarable()
+        internal bool IsEnumerable()
         {
             if (Value is JArray)
             {
@@ -31,7 +31,7 @@ namespace RalbeTor.DataSource
         /// </summary>
         internal IEnumerable<JToken> GetValues()
         {
-            if (IsEnumarable())
+            if (IsEnumerable())
             {
                 List<JToken> jTokens = new List<JToken>();
                 foreach (var item in Value as JArray)

@@ -49,8 +49,8 @@ namespace RalbeTor.DataSource
             // A controller that overrides GetByKey, or a request with no KeyField, uses the
             // controller's own lookup. Otherwise the item is found through an equality filter on
             // KeyField.
-            bool isOverriden = isMethodOverriden("GetByKey");
-            if (isOverriden || string.IsNullOrWhiteSpace(request.KeyField))
+            bool isOverridden = isMethodOverridden("GetByKey");
+            if (isOverridden || string.IsNullOrWhiteSpace(request.KeyField))
             {
                 DataSource.Parameters = new DataSourceParameterCollection(request.Parameters);
                 response.Item = await DataSource.GetByKey(request.Key);
@@ -74,7 +74,7 @@ namespace RalbeTor.DataSource
         /// Throws if the controller type has no public method with this name, or has overloads of
         /// it.
         /// </summary>
-        private bool isMethodOverriden(string method)
+        private bool isMethodOverridden(string method)
         {
             return DataSource.GetType().GetMethod(method).DeclaringType != typeof(DataSourceControllerBase<T>);
         }
@@ -103,35 +103,35 @@ namespace RalbeTor.DataSource
             }
 
             DataSourceResponse response = new DataSourceResponse();
-            GenericWebApiManagerResponseMessageForGet genericResonse = null;
+            GenericWebApiManagerResponseMessageForGet genericResponse = null;
 
-            if (genericResonse == null)
+            if (genericResponse == null)
             {
-                genericResonse = new GenericWebApiManagerResponseMessageForGet();
-                genericResonse.ManageRequest<T>(dataItems, genericRequest);
+                genericResponse = new GenericWebApiManagerResponseMessageForGet();
+                genericResponse.ManageRequest<T>(dataItems, genericRequest);
             }
 
-            response.Count = genericResonse.Count;
-            response.Skip = genericResonse.Skip;
-            response.Take = genericResonse.Take;
-            response.DataItems = genericResonse.DataList;
+            response.Count = genericResponse.Count;
+            response.Skip = genericResponse.Skip;
+            response.Take = genericResponse.Take;
+            response.DataItems = genericResponse.DataList;
             response.Parameters = parameters;
 
             object summary;
 
             // The summary overload is picked by the runtime type of the summary source, so a
             // controller can override the typed versions.
-            if (genericResonse.DataItemsForSummary is IQueryable<T>)
+            if (genericResponse.DataItemsForSummary is IQueryable<T>)
             {
-                summary = DataSource.GetSummary(genericResonse.DataItemsForSummary as IQueryable<T>, genericResonse.DataList as IEnumerable<T>);
+                summary = DataSource.GetSummary(genericResponse.DataItemsForSummary as IQueryable<T>, genericResponse.DataList as IEnumerable<T>);
             }
-            else if (genericResonse.DataItemsForSummary is IEnumerable<T>)
+            else if (genericResponse.DataItemsForSummary is IEnumerable<T>)
             {
-                summary = DataSource.GetSummary(genericResonse.DataItemsForSummary as IEnumerable<T>, genericResonse.DataList as IEnumerable<T>);
+                summary = DataSource.GetSummary(genericResponse.DataItemsForSummary as IEnumerable<T>, genericResponse.DataList as IEnumerable<T>);
             }
             else
             {
-                summary = DataSource.GetSummary(genericResonse.DataItemsForSummary, genericResonse.DataList);
+                summary = DataSource.GetSummary(genericResponse.DataItemsForSummary, genericResponse.DataList);
             }
 
             if (summary != null)
@@ -190,7 +190,7 @@ namespace RalbeTor.DataSource
             {
                 foreach (var filter in request.Filters)
                 {
-                    if (filter.IsEnumarable())
+                    if (filter.IsEnumerable())
                     {
                         var values = filter.GetValues();
                         // A two-element between/btw array becomes a >= and a <= pair, and a blank
@@ -320,17 +320,17 @@ namespace RalbeTor.DataSource
                 dataItems = dataItemList.AsQueryable();
             }
 
-            GenericWebApiManagerResponseMessageForGet genericResonse = null;
+            GenericWebApiManagerResponseMessageForGet genericResponse = null;
 
-            if (genericResonse == null)
+            if (genericResponse == null)
             {
-                genericResonse = new GenericWebApiManagerResponseMessageForGet();
-                genericResonse.ManageRequest<T>(dataItems, genericRequest);
+                genericResponse = new GenericWebApiManagerResponseMessageForGet();
+                genericResponse.ManageRequest<T>(dataItems, genericRequest);
             }
 
-            response.Count = genericResonse.Count;
-            response.Skip = genericResonse.Skip;
-            response.Take = genericResonse.Take;
+            response.Count = genericResponse.Count;
+            response.Skip = genericResponse.Skip;
+            response.Take = genericResponse.Take;
 
             response.Parameters = parameters;
 
@@ -350,7 +350,7 @@ namespace RalbeTor.DataSource
                         {
                             throw new Exception("RalbeTor: " + typeof(T).Name + " modelinde " + request.ValueField + " property bulunmuyor");
                         }
-                        var list = genericResonse.DataList as IEnumerable<T>;
+                        var list = genericResponse.DataList as IEnumerable<T>;
                         list = list.Where(i => request.Values.Any(j => j.ToString() == itemProperty.GetValue(i).ToString()));
                         response.Count = list.Count();
 
@@ -361,12 +361,12 @@ namespace RalbeTor.DataSource
                             list = list.Skip(response.Skip).Take(response.Take);
                         }
 
-                        genericResonse.DataList = list;
+                        genericResponse.DataList = list;
                     }
                 }
             }
 
-            response.DataItems = genericResonse.DataList;
+            response.DataItems = genericResponse.DataList;
 
             DataSource.OnResponse(response);
             if (response.DataItems is IEnumerable<T>)
@@ -560,7 +560,7 @@ namespace RalbeTor.DataSource
 
                     foreach (var filter in request.Filters)
                     {
-                        if (filter.IsEnumarable())
+                        if (filter.IsEnumerable())
                         {
                             var values = filter.GetValues();
                             if (values.Count() == 2 && (filter.Operator.ToLower() == "between" || filter.Operator.ToLower() == "btw"))
@@ -713,21 +713,21 @@ namespace RalbeTor.DataSource
                 dataItems = dataItemList.AsQueryable();
             }
 
-            GenericWebApiManagerResponseMessageForGet genericResonse = null;
+            GenericWebApiManagerResponseMessageForGet genericResponse = null;
 
-            if (genericResonse == null)
+            if (genericResponse == null)
             {
-                genericResonse = new GenericWebApiManagerResponseMessageForGet();
-                genericResonse.ManageRequest<T>(dataItems, genericRequest);
+                genericResponse = new GenericWebApiManagerResponseMessageForGet();
+                genericResponse.ManageRequest<T>(dataItems, genericRequest);
             }
 
             DataSourceResponse response = new DataSourceResponse();
 
-            response.Count = genericResonse.Count;
-            response.Skip = genericResonse.Skip;
-            response.Take = genericResonse.Take;
+            response.Count = genericResponse.Count;
+            response.Skip = genericResponse.Skip;
+            response.Take = genericResponse.Take;
 
-            response.DataItems = genericResonse.DataList;
+            response.DataItems = genericResponse.DataList;
             response.Parameters = parameters;
 
             DataSource.OnResponse(response);

@@ -103,13 +103,8 @@ namespace RalbeTor.DataSource
             }
 
             DataSourceResponse response = new DataSourceResponse();
-            GenericWebApiManagerResponseMessageForGet genericResponse = null;
-
-            if (genericResponse == null)
-            {
-                genericResponse = new GenericWebApiManagerResponseMessageForGet();
-                genericResponse.ManageRequest<T>(dataItems, genericRequest);
-            }
+            var genericResponse = new GenericWebApiManagerResponseMessageForGet();
+            genericResponse.ManageRequest<T>(dataItems, genericRequest);
 
             response.Count = genericResponse.Count;
             response.Skip = genericResponse.Skip;
@@ -320,13 +315,8 @@ namespace RalbeTor.DataSource
                 dataItems = dataItemList.AsQueryable();
             }
 
-            GenericWebApiManagerResponseMessageForGet genericResponse = null;
-
-            if (genericResponse == null)
-            {
-                genericResponse = new GenericWebApiManagerResponseMessageForGet();
-                genericResponse.ManageRequest<T>(dataItems, genericRequest);
-            }
+            var genericResponse = new GenericWebApiManagerResponseMessageForGet();
+            genericResponse.ManageRequest<T>(dataItems, genericRequest);
 
             response.Count = genericResponse.Count;
             response.Skip = genericResponse.Skip;
@@ -387,9 +377,7 @@ namespace RalbeTor.DataSource
         /// </summary>
         protected DataRequest getSelectGenericRequest(DataSourceSelectRequest request)
         {
-            DataRequest dataRequest = null;
-
-            dataRequest = new DataRequest
+            DataRequest dataRequest = new DataRequest
             {
                 Skip = request.Pager.Skip,
                 Take = request.Pager.Take,
@@ -705,21 +693,15 @@ namespace RalbeTor.DataSource
 
             if (dataItemList is IQueryable<T>)
             {
-                var items = (dataItemList as IQueryable<T>).AsNoTracking();
-                dataItems = items;
+                dataItems = (dataItemList as IQueryable<T>).AsNoTracking();
             }
             else
             {
                 dataItems = dataItemList.AsQueryable();
             }
 
-            GenericWebApiManagerResponseMessageForGet genericResponse = null;
-
-            if (genericResponse == null)
-            {
-                genericResponse = new GenericWebApiManagerResponseMessageForGet();
-                genericResponse.ManageRequest<T>(dataItems, genericRequest);
-            }
+            var genericResponse = new GenericWebApiManagerResponseMessageForGet();
+            genericResponse.ManageRequest<T>(dataItems, genericRequest);
 
             DataSourceResponse response = new DataSourceResponse();
 

@@ -34,10 +34,9 @@ namespace RalbeTor.DataSource
             _Parameters = new Dictionary<string, JToken>();
             if (parameters != null)
             {
-                var props = parameters.Properties();
-                foreach (var prp in props)
+                foreach (var property in parameters.Properties())
                 {
-                    Set(prp.Name, prp.Value);
+                    Set(property.Name, property.Value);
                 }
             }
         }

@@ -179,8 +179,6 @@ namespace RalbeTor.DataSource
                     // the page.
                     requestProcessor.SkipTake(query, Skip - CollapsedCount, Take);
 
-                    JToken token;
-
                     using (var writer = new JTokenWriter())
                     {
                         var serializer = new Newtonsoft.Json.JsonSerializer();
@@ -202,9 +200,8 @@ namespace RalbeTor.DataSource
                                 var group = groups[key];
 
                                 serializer.Serialize(writer, new { isGroup = true, group.IsCollapsed, Key = group.Key, group.Aggregates, group.Count, Start = group.Start, FinishIndex = group.Start + (groupCount - 1) });
-                                token = writer.Token;
 
-                                list.Add(token);
+                                list.Add(writer.Token);
                                 // Positions are 1-based (list.Count after the add), matching the
                                 // index - 1 used when inserting collapsed headers.
                                 positions.Add(key, list.Count);
@@ -262,9 +259,8 @@ namespace RalbeTor.DataSource
                                     positions.Add(key, index);
 
                                     serializer.Serialize(writer, new { isGroup = true, group.IsCollapsed, group.Aggregates, Key = key, group.Count, Start = 1, FinishIndex = group.Count });
-                                    token = writer.Token;
 
-                                    list.Insert(index - 1, token);
+                                    list.Insert(index - 1, writer.Token);
                                 }
                             }
                         }
@@ -274,8 +270,6 @@ namespace RalbeTor.DataSource
                 {
                     if (request.Grouping != null)
                     {
-                        JToken token;
-
                         using (var writer = new JTokenWriter())
                         {
                             var serializer = new Newtonsoft.Json.JsonSerializer();
@@ -288,9 +282,8 @@ namespace RalbeTor.DataSource
                                 var group = groups[key];
 
                                 serializer.Serialize(writer, new { isGroup = true, group.IsCollapsed, Key = group.Key, group.Count, group.Aggregates, Start = 1, FinishIndex = group.Count });
-                                token = writer.Token;
 
-                                list.Add(token);
+                                list.Add(writer.Token);
 
                                 foreach (var item in result.Values)
                                 {
@@ -613,7 +606,6 @@ namespace RalbeTor.DataSource
             var count = 0;
             var items = groups.Values.OrderBy(i => i.Key);
             var shown = false;
-            var shownKeys = 0;
             foreach (var group in items)
             {
                 var rowCount = group.RowCount;
@@ -658,21 +650,11 @@ namespace RalbeTor.DataSource
                 {
                     group.IsHead = true;
                     shown = true;
-
-                    if (group.IsCollapsed)
-                    {
-                        shownKeys++;
-                    }
                 }
 
                 else
                 {
                     group.IsHead = true;
-
-                    if (group.IsCollapsed)
-                    {
-                        shownKeys++;
-                    }
                 }
             }
         }

@@ -38,7 +38,7 @@ namespace RalbeTor.DataSource
         /// </summary>
         internal void ProcessFilters(DataFilter filter, SelectQueryRequest query)
         {
-            var parameters = new List<SelectQueryParameter>(); ;
+            var parameters = new List<SelectQueryParameter>();
             string where = CreateWhere(filter, parameters, query);
             if (!string.IsNullOrWhiteSpace(where))
             {
@@ -293,8 +293,7 @@ namespace RalbeTor.DataSource
                     // The writer is reused for every cell; Token is read right after each value is
                     // written.
                     serializer.Serialize(jt, dr[dc.ColumnName]);
-                    var token = jt.Token;
-                    jHeader.Add(dc.ColumnName, token);
+                    jHeader.Add(dc.ColumnName, jt.Token);
                 }
                 dict[key].Item1.Add(jHeader);
                 var dtGroup = dict[key].Item2;
@@ -417,8 +416,7 @@ namespace RalbeTor.DataSource
                     foreach (DataColumn dc in buff.Columns)
                     {
                         serializer.Serialize(jt, dr[dc.ColumnName]);
-                        var token = jt.Token;
-                        jHeader.Add(dc.ColumnName, token);
+                        jHeader.Add(dc.ColumnName, jt.Token);
                     }
                     jArray.Add(jHeader);
                 }

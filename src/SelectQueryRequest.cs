@@ -33,10 +33,6 @@ namespace RalbeTor.DataSource
 
             if (!string.IsNullOrWhiteSpace(ConnectionString))
             {
-                if (serverVersion > 0)
-                {
-                    return serverVersion;
-                }
                 // An explicit ConnectionString takes priority over the context's connection, and
                 // this connection is opened only to read the version.
                 using (SqlConnection scon = new SqlConnection(ConnectionString))
@@ -48,10 +44,6 @@ namespace RalbeTor.DataSource
             }
             else
             {
-                if (serverVersion > 0)
-                {
-                    return serverVersion;
-                }
                 // A connection the context already holds open is left open, so only a connection
                 // this method opened is closed again.
                 var isDbConnClose = false;

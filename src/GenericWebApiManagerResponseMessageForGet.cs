@@ -14,7 +14,7 @@ namespace RalbeTor.DataSource
 {
     public class GenericWebApiManagerResponseMessageForGet
     {
-        private int CollapsedCount = 0;
+        private int CollapsedHeadersBeforePage = 0;
 
         internal IEnumerable DataItemsForSummary { get; set; }
 
@@ -163,8 +163,8 @@ namespace RalbeTor.DataSource
                 {
                     if (request.Grouping != null)
                     {
-                        IsHead(groups);
-                        IsShown(groups);
+                        FindPageStart(groups);
+                        MarkShownGroups(groups);
                     }
 
                     // Paging needs a stable order, so ordinal column 1 is used when the client
@@ -177,7 +177,7 @@ namespace RalbeTor.DataSource
                     // Collapsed groups stay in the total as header rows but are filtered out of
                     // the query, so the skip is reduced by the collapsed headers counted before
                     // the page.
-                    requestProcessor.SkipTake(query, Skip - CollapsedCount, Take);
+                    requestProcessor.SkipTake(query, Skip - CollapsedHeadersBeforePage, Take);
 
                     using (var writer = new JTokenWriter())
                     {
@@ -492,8 +492,8 @@ namespace RalbeTor.DataSource
             {
                 if (request.Grouping != null)
                 {
-                    IsHead(groups);
-                    IsShown(groups);
+                    FindPageStart(groups);
+                    MarkShownGroups(groups);
                 }
 
                 if (!request.IsServerSorting || request.SortColumns.Count == 0)
@@ -514,7 +514,7 @@ namespace RalbeTor.DataSource
                     requestProcessor.OrderByColumnName<T>(ref list, column);
                 }
 
-                requestProcessor.SkipTake(ref list, Skip - CollapsedCount, Take);
+                requestProcessor.SkipTake(ref list, Skip - CollapsedHeadersBeforePage, Take);
 
                 if (request.Grouping != null)
                 {
@@ -601,7 +601,7 @@ namespace RalbeTor.DataSource
         /// where the page starts. IsHead is true only for groups that begin on or before the page
         /// start, and Start is set only for the first group that crosses it.
         /// </summary>
-        private void IsHead(Dictionary<object, GroupInfo> groups)
+        private void FindPageStart(Dictionary<object, GroupInfo> groups)
         {
             var count = 0;
             var items = groups.Values.OrderBy(i => i.Key);
@@ -662,10 +662,10 @@ namespace RalbeTor.DataSource
         /// <summary>
         /// Marks the groups whose rows fall on the current page. Each visible collapsed group takes
         /// one header row, so Take is reduced to leave room for it. Collapsed groups that end
-        /// before the page are counted in CollapsedCount, which is used later to shift the query
-        /// skip.
+        /// before the page are counted in CollapsedHeadersBeforePage, which is used later to shift
+        /// the query skip.
         /// </summary>
-        private void IsShown(Dictionary<object, GroupInfo> groups)
+        private void MarkShownGroups(Dictionary<object, GroupInfo> groups)
         {
             var take = Take;
             var skip = Skip;
@@ -696,7 +696,7 @@ namespace RalbeTor.DataSource
                 {
                     if (group.IsCollapsed)
                     {
-                        CollapsedCount++;
+                        CollapsedHeadersBeforePage++;
                     }
                 }
             }

@@ -93,7 +93,7 @@ namespace RalbeTor.DataSource
         private string BuildWherePredicate(DataFilter filter, int count, List<SelectQueryParameter> parameters, SelectQueryOptions query)
         {
             var paramCount = parameters.Count + query.Parameters.Count();
-            string prefix = "@____p" + paramCount;
+            string parameterName = "@____p" + paramCount;
             switch (filter.Operator.ToLower())
             {
                 case "eq":
@@ -175,32 +175,32 @@ namespace RalbeTor.DataSource
                                 }
                                 break;
                         }
-                        parameters.Add(new SelectQueryParameter() { Name = prefix, Value = value });
+                        parameters.Add(new SelectQueryParameter() { Name = parameterName, Value = value });
                         // Only the column name is put into the SQL text; the value always travels
                         // as a parameter.
-                        return "[" + EscapeName(filter.Field) + "]" + ToSQLOperator(filter.Operator) + prefix;
+                        return "[" + EscapeName(filter.Field) + "]" + ToSQLOperator(filter.Operator) + parameterName;
                     }
                 case "startswith":
                     {
-                        parameters.Add(new SelectQueryParameter() { Name = prefix, Value = filter.ValueString });
+                        parameters.Add(new SelectQueryParameter() { Name = parameterName, Value = filter.ValueString });
                         // The wildcard is joined on the server side, so a '%' or '_' inside the
                         // value still acts as a LIKE pattern.
-                        return "[" + EscapeName(filter.Field) + "] LIKE " + prefix + " + '%'";
+                        return "[" + EscapeName(filter.Field) + "] LIKE " + parameterName + " + '%'";
                     }
                 case "endswith":
                     {
-                        parameters.Add(new SelectQueryParameter() { Name = prefix, Value = filter.ValueString });
-                        return "[" + EscapeName(filter.Field) + "] LIKE '%' + " + prefix;
+                        parameters.Add(new SelectQueryParameter() { Name = parameterName, Value = filter.ValueString });
+                        return "[" + EscapeName(filter.Field) + "] LIKE '%' + " + parameterName;
                     }
                 case "contains":
                     {
-                        parameters.Add(new SelectQueryParameter() { Name = prefix, Value = filter.ValueString });
-                        return "[" + EscapeName(filter.Field) + "] LIKE '%' + " + prefix + " + '%'";
+                        parameters.Add(new SelectQueryParameter() { Name = parameterName, Value = filter.ValueString });
+                        return "[" + EscapeName(filter.Field) + "] LIKE '%' + " + parameterName + " + '%'";
                     }
                 case "doesnotcontain":
                     {
-                        parameters.Add(new SelectQueryParameter() { Name = prefix, Value = filter.ValueString });
-                        return "[" + EscapeName(filter.Field) + "] NOT LIKE '%' + " + prefix + " + '%'";
+                        parameters.Add(new SelectQueryParameter() { Name = parameterName, Value = filter.ValueString });
+                        return "[" + EscapeName(filter.Field) + "] NOT LIKE '%' + " + parameterName + " + '%'";
                     }
                 default:
                     {
@@ -276,30 +276,30 @@ namespace RalbeTor.DataSource
             finalQuery += query.PreQuery;
             finalQuery = finalQuery + " " + query.SelectQuery;
             var gInfo = new List<QueryGroupInfo>();
-            var buff = query.Db.SelectQuery(finalQuery, query);
+            var table = query.Db.SelectQuery(finalQuery, query);
             var dict = new Dictionary<object, System.Tuple<JArray, DataTable>>();
             using var jt = new JTokenWriter();
             var serializer = new JsonSerializer();
-            foreach (System.Data.DataRow dr in buff.Rows)
+            foreach (System.Data.DataRow dr in table.Rows)
             {
-                var jHeader = new JObject();
+                var jRow = new JObject();
                 var key = dr[group.Field];
                 if (!dict.ContainsKey(key))
                 {
                     dict.Add(key, new System.Tuple<JArray, DataTable>(new JArray(), new DataTable()));
                 }
-                foreach (DataColumn dc in buff.Columns)
+                foreach (DataColumn dc in table.Columns)
                 {
                     // The writer is reused for every cell; Token is read right after each value is
                     // written.
                     serializer.Serialize(jt, dr[dc.ColumnName]);
-                    jHeader.Add(dc.ColumnName, jt.Token);
+                    jRow.Add(dc.ColumnName, jt.Token);
                 }
-                dict[key].Item1.Add(jHeader);
+                dict[key].Item1.Add(jRow);
                 var dtGroup = dict[key].Item2;
                 if (dtGroup.Columns.Count == 0)
                 {
-                    foreach (DataColumn dc in buff.Columns)
+                    foreach (DataColumn dc in table.Columns)
                     {
                         dtGroup.Columns.Add(dc.ColumnName, dc.DataType);
                     }
@@ -362,10 +362,10 @@ namespace RalbeTor.DataSource
                 ";
             }
             // Keyed by Title, so two aggregates with the same title make Add throw.
-            var nonGroupAggregates = new Dictionary<string, string>();
+            var aggregateExpressions = new Dictionary<string, string>();
             foreach (var item in group.Aggregates)
             {
-                nonGroupAggregates.Add(item.Title, item.Expression);
+                aggregateExpressions.Add(item.Title, item.Expression);
             }
 
             var list = new List<QueryGroupCountInfo>();
@@ -380,7 +380,7 @@ namespace RalbeTor.DataSource
                     info.Aggregates.Add(new QueryGroupAggregateInfo()
                     {
                         Title = countData.Columns[i].ColumnName,
-                        Expression = nonGroupAggregates[countData.Columns[i].ColumnName],
+                        Expression = aggregateExpressions[countData.Columns[i].ColumnName],
                         Value = row[i]
                     });
                 }
@@ -404,23 +404,23 @@ namespace RalbeTor.DataSource
                 {query.PostQuery ?? ""}
             ";
 
-            var buff = query.Db.SelectQuery(finalQuery, query);
-            if (buff != null)
+            var table = query.Db.SelectQuery(finalQuery, query);
+            if (table != null)
             {
                 JArray jArray = new JArray();
                 using var jt = new JTokenWriter();
                 var serializer = new JsonSerializer();
-                foreach (System.Data.DataRow dr in buff.Rows)
+                foreach (System.Data.DataRow dr in table.Rows)
                 {
-                    JObject jHeader = new JObject();
-                    foreach (DataColumn dc in buff.Columns)
+                    JObject jRow = new JObject();
+                    foreach (DataColumn dc in table.Columns)
                     {
                         serializer.Serialize(jt, dr[dc.ColumnName]);
-                        jHeader.Add(dc.ColumnName, jt.Token);
+                        jRow.Add(dc.ColumnName, jt.Token);
                     }
-                    jArray.Add(jHeader);
+                    jArray.Add(jRow);
                 }
-                return new System.Tuple<JArray, DataTable>(jArray, buff);
+                return new System.Tuple<JArray, DataTable>(jArray, table);
             }
             return new System.Tuple<JArray, DataTable>(null, null);
         }

@@ -8,7 +8,8 @@ using Xunit;
 namespace RalbeTor.DataSource.Tests
 {
     /// <summary>
-    /// Jobs 1 to 6, each on a list and on an EF Core query, then the rules they rest on.
+    /// Each call of DataSourceManager, on a list and on an EF Core query, then the rules they
+    /// rest on.
     /// </summary>
     public class DataSourceManagerTests
     {

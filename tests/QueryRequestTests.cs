@@ -11,7 +11,8 @@ using Xunit;
 namespace RalbeTor.DataSource.Tests
 {
     /// <summary>
-    /// Jobs 7 to 9 on the SQL Server stand-in over SQLite in memory, then the SQL rules.
+    /// The SQL path (a page, a stored query, the server version) on the SQL Server stand-in over
+    /// SQLite in memory, then the SQL rules.
     /// </summary>
     public class QueryRequestTests
     {
@@ -75,7 +76,7 @@ namespace RalbeTor.DataSource.Tests
             Assert.Equal(2, response.Table.Rows.Count);
         }
 
-        [Theory, InlineData("13.0.4001.0", 2016), InlineData("10.50.1600.1", 2008), InlineData("15.0.2000.5", 0)]
+        [Theory, InlineData(Version2016, 2016), InlineData(Version2008, 2008), InlineData("15.0.2000.5", 0)]
         public void ServerVersionIsTheReleaseYear(string version, int year)
         {
             var connection = new SqlServerStandInConnection("Data Source=:memory:", version);

@@ -200,7 +200,6 @@ namespace RalbeTor.DataSource
                                 var group = groups[key];
 
                                 serializer.Serialize(writer, new { isGroup = true, group.IsCollapsed, Key = group.Key, group.Aggregates, group.Count, Start = group.Start, FinishIndex = group.Start + (groupCount - 1) });
-
                                 list.Add(writer.Token);
                                 // Positions are 1-based (list.Count after the add), matching the
                                 // index - 1 used when inserting collapsed headers.
@@ -259,7 +258,6 @@ namespace RalbeTor.DataSource
                                     positions.Add(key, index);
 
                                     serializer.Serialize(writer, new { isGroup = true, group.IsCollapsed, group.Aggregates, Key = key, group.Count, Start = 1, FinishIndex = group.Count });
-
                                     list.Insert(index - 1, writer.Token);
                                 }
                             }
@@ -282,7 +280,6 @@ namespace RalbeTor.DataSource
                                 var group = groups[key];
 
                                 serializer.Serialize(writer, new { isGroup = true, group.IsCollapsed, Key = group.Key, group.Count, group.Aggregates, Start = 1, FinishIndex = group.Count });
-
                                 list.Add(writer.Token);
 
                                 foreach (var item in result.Values)
